@@ -46,6 +46,9 @@ sealed class Minifenster : Form
 	bool balken;
 	Rectangle balkenRechteck;
 	readonly Microsoft.Web.WebView2.WinForms.WebView2 web = new() { Dock = DockStyle.Fill };
+#if MONO
+	const int DeviceDpi = 96;  // Mono's Windows Forms has no DeviceDpi
+#endif
 
 	[DllImport("user32.dll")] static extern short GetAsyncKeyState(int taste);
 
@@ -258,9 +261,9 @@ sealed class Minifenster : Form
 		{
 			// The re-layout is posted so it runs after the current notification. balken is checked
 			// again when it runs.
-			if (m.WParam == 1) BeginInvoke(new Action(() => { if (balken) BalkenLage(Screen.FromControl(this)); }));   // Lage geändert
+			if ((nint)m.WParam == 1) BeginInvoke(new Action(() => { if (balken) BalkenLage(Screen.FromControl(this)); }));   // Lage geändert
 			// Vollbild-Anwendung: solange sie läuft, nicht im Vordergrund bleiben (#54)
-			if (m.WParam == 2) TopMost = m.LParam == 0;
+			if ((nint)m.WParam == 2) TopMost = (nint)m.LParam == 0;
 			// Appbar notifications never reach the base handler.
 			return;
 		}
@@ -283,7 +286,7 @@ sealed class Minifenster : Form
 /// <summary>Hinweis ohne Standard-MessageBox – passend zum Rest (#120, #60).</summary>
 static class LanvedorHinweis
 {
-	public static bool Zeigen(IWin32Window? besitzer, string text, Color hg, string ja, string? nein)
+	public static bool Zeigen(IWin32Window? besitzer, string text, Color hg, string ja, string? nein = null)
 	{
 		Color akzent = Color.FromArgb(24, 200, 255);
 		using var f = new Form

@@ -7,7 +7,7 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
     internal const int WM_SIZE = 5;
     const int HTLEFT = 10, HTRIGHT = 11, HTTOP = 12, HTTOPLEFT = 13, HTTOPRIGHT = 14, HTBOTTOM = 15, HTBOTTOMLEFT = 16, HTBOTTOMRIGHT = 17;
     [System.Runtime.InteropServices.DllImport("user32.dll")] internal static extern bool ReleaseCapture();
-    [System.Runtime.InteropServices.DllImport("user32.dll")] internal static extern System.IntPtr SendMessage(System.IntPtr h, int msg, System.IntPtr w, System.IntPtr l);
+    [System.Runtime.InteropServices.DllImport("user32.dll")] internal static extern System.IntPtr SendMessage(System.IntPtr h, int msg, nint w, System.IntPtr l);
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint="GetSystemMetrics")] static extern int GetSystemMetrics(int i);
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint="IsZoomed")] static extern bool IsZoomed(System.IntPtr h);
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")] internal static extern int DwmSetWindowAttribute(System.IntPtr h, int attr, ref int wert, int groesse);
@@ -282,9 +282,9 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
     bool En => dienst.Einstellungen.Text("sprache", "de") == "en";
     public string? OrdnerWaehlen(string titel, string vorschlag) => ImFenster(() => {
         using var d = new System.Windows.Forms.FolderBrowserDialog {
-            Description = titel, UseDescriptionForTitle = true, ShowNewFolderButton = true,
+            Description = titel, ShowNewFolderButton = true,
         };
-        if (vorschlag != "" && Directory.Exists(vorschlag)) d.InitialDirectory = vorschlag;
+        if (vorschlag != "" && Directory.Exists(vorschlag)) d.SelectedPath = vorschlag;
         return d.ShowDialog(this) == System.Windows.Forms.DialogResult.OK ? d.SelectedPath : null;
     });
     public string[] DateienWaehlen(string titel, string filter, bool mehrere) => ImFenster(() => {
@@ -324,6 +324,9 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
         DwmExtendFrameIntoClientArea(Handle, ref r);
         MindestGroesse();
     }
+#if MONO
+    const int DeviceDpi = 96;  // Mono's Windows Forms has no DeviceDpi and no OnDpiChanged
+#endif
     void MindestGroesse() {
         double f = DeviceDpi / 96.0;
         var a = System.Windows.Forms.Screen.FromHandle(Handle).WorkingArea;
@@ -332,7 +335,9 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
         // therefore reduced to fit.
         MinimumSize = new System.Drawing.Size(Math.Min(a.Width, (int)(980 * f)), Math.Min(a.Height, (int)(640 * f)));
     }
+#if !MONO
     protected override void OnDpiChanged(System.Windows.Forms.DpiChangedEventArgs e) { base.OnDpiChanged(e); MindestGroesse(); }
+#endif
     protected override void WndProc(ref System.Windows.Forms.Message m) {
         // With WParam nonzero, returning zero without calling the base makes the whole window
         // rectangle client area, which removes the standard frame and caption. Skipping this

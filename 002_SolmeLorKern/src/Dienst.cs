@@ -219,7 +219,7 @@ public sealed class Dienst
             req.Headers.TryAddWithoutValidation("User-Agent", "Mozilla/5.0 (SolmeLor)");
             using var r = await Netz.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
             if (!r.IsSuccessStatusCode) return null;
-            await using var teil = await r.Content.ReadAsStreamAsync();
+            using var teil = await r.Content.ReadAsStreamAsync();
             using var speicher = new MemoryStream();
             var puffer = new byte[16384];
             int gelesen;

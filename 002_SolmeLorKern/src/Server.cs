@@ -142,7 +142,7 @@ public sealed class Server : IDisposable
             var ressource = this.oberflaeche.GetManifestResourceNames()
                 .FirstOrDefault(n => n.Replace('\\', '/') == "ui/" + pfad);
             if (ressource == null) { await Antwort(netz, 404, "text/plain", Encoding.UTF8.GetBytes("Nicht gefunden")); return; }
-            await using var s = this.oberflaeche.GetManifestResourceStream(ressource)!;
+            using var s = this.oberflaeche.GetManifestResourceStream(ressource)!;
             using var puffer = new MemoryStream();
             await s.CopyToAsync(puffer);
             await Antwort(netz, 200, Typ(pfad), puffer.ToArray());

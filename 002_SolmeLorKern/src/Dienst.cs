@@ -39,6 +39,9 @@ public sealed class Dienst
         "de1.api.radio-browser.info", "de2.api.radio-browser.info", "fi1.api.radio-browser.info", "all.api.radio-browser.info",
     };
     private static int datenbankNr;
+    /// SOLMELOR_DATENBANK: eine oder mehrere Grundadressen (durch Leerzeichen getrennt) an Stelle der Server oben.
+    private static string[] Datenbanken => Environment.GetEnvironmentVariable("SOLMELOR_DATENBANK") is { Length: > 0 } e
+        ? e.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(b => b.TrimEnd('/')).ToArray() : Datenbank.Select(h => "https://" + h).ToArray();
 
     /// Bekannte Streamanbieter; deren Domain ist nicht die Homepage des Senders.
     private static readonly System.Text.RegularExpressions.Regex LogoCdn = new(@"(^|\.)(streamtheworld|laut\.fm|radiohost|streamabc|infomaniak|zeno\.fm|radio\.co|shoutcast|akamai|akamaized|cloudfront|addradio|rndfnk|streamakaci|stream-icy|ice\.|icecast|audiostream|radioca\.st|radionomy|streema|mixlr|securenetsystems|radiojar|onlineradiobox|liveradio|fastcast4u|caster\.fm|radio\.net|radio\.de)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -187,14 +190,15 @@ public sealed class Dienst
         // empty string.
         var q = werte == null ? "" : "?" + string.Join("&", werte.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value is JsonValue v ? v.ToString() : "")));
         Exception? letzter = null;
-        for (var versuch = 0; versuch < Datenbank.Length; versuch++)
+        var basen = Datenbanken;
+        for (var versuch = 0; versuch < basen.Length; versuch++)
         {
             // The search starts at the server that answered last and wraps around. With four
             // servers and datenbankNr = 1, the order tried is 1, 2, 3, 0.
-            var nr = (datenbankNr + versuch) % Datenbank.Length;
+            var nr = (datenbankNr + versuch) % basen.Length;
             try
             {
-                using var r = await Netz.GetAsync($"https://{Datenbank[nr]}/json/{pfad}{q}");
+                using var r = await Netz.GetAsync($"{basen[nr]}/json/{pfad}{q}");
                 r.EnsureSuccessStatusCode();
                 var erg = JsonNode.Parse(await r.Content.ReadAsStringAsync());
                 // The index is static, so every instance starts with the server that answered

@@ -19,7 +19,7 @@ public sealed class Einstellungen
   private readonly string sicherung;
   private readonly object sperre = new();
   private JsonObject daten = new();
-  private DateTime stand = DateTime.MinValue;
+  private DateTime stand = DateTime.MaxValue;  // no read yet: the first access reads, also a lone .bak
   // Stand false: Datei und Sicherung waren unlesbar. Dann nicht überschreiben, sonst
   // gingen die Einstellungen verloren.
   private bool gelesen = true;

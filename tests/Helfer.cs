@@ -188,6 +188,37 @@ public sealed class Programmlauf : IDisposable
 
     public bool Beendet(int sekunden) => prozess.WaitForExit(sekunden * 1000);
 
+    public static string Xdotool(string argumente)
+    {
+        using var x = Process.Start(new ProcessStartInfo("xdotool", argumente) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var aus = x.StandardOutput.ReadToEnd();
+        x.WaitForExit();
+        return aus;
+    }
+
+    /// <summary>
+    /// The mini player's window on the X screen, as soon as it fits; the main window is the large
+    /// one of the two named SolmeLor.
+    /// </summary>
+    public (int X, int Y, int B, int H) Minifenster(Func<(int X, int Y, int B, int H), bool> passt)
+    {
+        var ende = DateTime.UtcNow.AddSeconds(20);
+        (int, int, int, int) zuletzt = default;
+        while (DateTime.UtcNow < ende)
+        {
+            foreach (var id in Xdotool("search --name ^SolmeLor$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var g = Xdotool("getwindowgeometry --shell " + id).Split('\n').Select(z => z.Split('=')).Where(t => t.Length == 2).ToDictionary(t => t[0], t => int.Parse(t[1]));
+                var r = (g["X"], g["Y"], g["WIDTH"], g["HEIGHT"]);
+                if (r.Item3 > 640 && r.Item4 > 60) continue;
+                zuletzt = r;
+                if (passt(r)) return r;
+            }
+            Thread.Sleep(200);
+        }
+        throw new TimeoutException("Minifenster: " + zuletzt);
+    }
+
     public void Dispose()
     {
         try { if (!prozess.HasExited) prozess.Kill(); } catch { }

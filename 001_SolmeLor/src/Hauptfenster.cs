@@ -112,7 +112,7 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
                 Oeffnen("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
             // Ohne Laufzeit hat nichts weiteres Sinn: Programm schließen.
             wirklichBeenden = true;
-            Close();
+            BeginInvoke(new Action(Close));  // after Load: Mono cannot close a form that is still loading
             return;
         }
         string browserdaten = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolmeLor", "WebView2");

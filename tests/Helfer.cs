@@ -35,7 +35,7 @@ public sealed class Gastgeber : IHost
     public readonly List<string> Geoeffnet = new();
     public void Oeffnen(string ziel) => Geoeffnet.Add(ziel);
     public string? OrdnerWaehlen(string titel, string vorschlag) => Ordnerwahl;
-    public string[]? DateienWaehlen(string titel, string filter, bool mehrere) => Datei == null ? null : new[] { Datei };
+    public string[]? DateienWaehlen(string titel, string filter, bool mehrere) => Datei == null ? Array.Empty<string>() : new[] { Datei };
     public string? SpeichernWaehlen(string titel, string name, string filter) => Speichern;
     public string Exe => "";
 }

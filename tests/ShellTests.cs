@@ -50,7 +50,7 @@ public class ShellTests
         using var o = new Ordner();
         using var p = MitMini(o);
         Assert.Equal("0.1.8", (string?)p.Frage("main", 42, "start")["d"]!["version"]);
-        Assert.Equal("test", (string?)p.Frage("mini", 43, "lizenz")["d"]!["art"]);
+        Assert.Equal("solmelor-windows", (string?)p.Frage("mini", 43, "lizenz")["d"]!["produkt"]);
         p.Frage("mini", 44, "miniBefehl", new { a = "weiter" });
         p.Warten(z => z.StartsWith("main {\"e\":\"miniBefehl\",\"d\":{\"a\":\"weiter\""));
         p.Warten(z => z.StartsWith("mini {\"e\":\"miniBefehl\",\"d\":{\"a\":\"weiter\""));

@@ -80,6 +80,7 @@ public sealed class Aktualisierung
         try
         {
             Directory.CreateDirectory(Ordner);
+            using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             using (var r = await Netz.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead))
             {
                 r.EnsureSuccessStatusCode();
@@ -92,12 +93,12 @@ public sealed class Aktualisierung
                 while ((n = await von.ReadAsync(puffer)) > 0)
                 {
                     await nach.WriteAsync(puffer.AsMemory(0, n));
+                    sha.AppendData(puffer, 0, n);
                     bisher += n;
                     fortschritt(bisher, gesamt);
                 }
             }
-            string ist;
-            using (var s = File.OpenRead(datei)) ist = Convert.ToHexString(SHA256.Create().ComputeHash(s));
+            var ist = Convert.ToHexString(sha.GetHashAndReset());
             if (!ist.Equals(soll.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(datei);

@@ -121,6 +121,16 @@ public sealed class Gegenstelle : IDisposable
 /// </summary>
 public sealed class Programmlauf : IDisposable
 {
+    public static string Wurzel
+    {
+        get
+        {
+            var wurzel = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(wurzel, "SolmeLor.sln"))) wurzel = Path.GetDirectoryName(wurzel)!;
+            return wurzel;
+        }
+    }
+
     public static string Exe
     {
         get
@@ -130,10 +140,21 @@ public sealed class Programmlauf : IDisposable
 #else
             const string konfiguration = "Release";
 #endif
-            var wurzel = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(wurzel, "SolmeLor.sln"))) wurzel = Path.GetDirectoryName(wurzel)!;
-            return Path.Combine(wurzel, "001_SolmeLor", "bin", konfiguration, "net48", "SolmeLor.exe");
+            return Path.Combine(Wurzel, "001_SolmeLor", "bin", konfiguration, "net48", "SolmeLor.exe");
         }
+    }
+
+    /// tests/oeffner/xdg-open first on PATH: what the program opens lands in the data folder's file "geoeffnet".
+    public static Dictionary<string, string> MitOeffner(Dictionary<string, string>? umgebung = null) =>
+        new(umgebung ?? new()) { ["PATH"] = Path.Combine(Wurzel, "tests", "oeffner") + ":" + Environment.GetEnvironmentVariable("PATH") };
+
+    /// The lines the opener received, once there are as many as expected.
+    public string[] Geoeffnet(int anzahl)
+    {
+        var datei = Path.Combine(Daten, "geoeffnet");
+        var ende = DateTime.UtcNow.AddSeconds(15);
+        while ((!File.Exists(datei) || File.ReadAllLines(datei).Length < anzahl) && DateTime.UtcNow < ende) Thread.Sleep(200);
+        return File.Exists(datei) ? File.ReadAllLines(datei) : Array.Empty<string>();
     }
 
     private readonly Process prozess;

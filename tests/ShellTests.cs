@@ -129,13 +129,24 @@ public class ShellTests
     }
 
     [Fact]
-    public void Ohne_WebView2_Laufzeit_kommt_der_Hinweis_und_das_Programm_endet()
+    public void Link_und_Logoordner_gehen_an_den_Oeffner_des_Desktops()
     {
         using var o = new Ordner();
-        using var p = new Programmlauf(o.Pfad, new() { ["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"] = o["gibt-es-nicht"] });
+        using var p = new Programmlauf(o.Pfad, Programmlauf.MitOeffner());
+        Assert.True((bool?)p.Frage("main", 1, "link", new { url = "https://example.org/shop?a=1&b=2" })["ok"]);
+        Assert.True((bool?)p.Frage("main", 2, "logoOrdnerOeffnen")["ok"]);
+        Assert.Equal(new[] { "https://example.org/shop?a=1&b=2", o["Logos"] }, p.Geoeffnet(2));
+    }
+
+    [Fact]
+    public void Ohne_WebView2_Laufzeit_oeffnet_der_Hinweis_die_Downloadseite_und_das_Programm_endet()
+    {
+        using var o = new Ordner();
+        using var p = new Programmlauf(o.Pfad, Programmlauf.MitOeffner(new() { ["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"] = o["gibt-es-nicht"] }));
         var hinweis = Programmlauf.Xdotool("search --sync --name WebView2-Laufzeit").Split('\n')[0];
-        Programmlauf.Xdotool($"mousemove --window {hinweis} 5 5 click 1 key Escape");
+        Programmlauf.Xdotool($"mousemove --window {hinweis} 5 5 click 1 key Return");
         Assert.True(p.Beendet(15));
+        Assert.Equal(new[] { "https://go.microsoft.com/fwlink/p/?LinkId=2124703" }, p.Geoeffnet(1));
         Assert.Throws<TimeoutException>(() => p.Warten(z => z.StartsWith("main navigate"), 1));
     }
 }

@@ -265,7 +265,12 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
     // IHost
     public string Exe => Environment.ProcessPath ?? "";
     public void Oeffnen(string ziel) {
+#if MONO
+        // Mono no longer passes a URL or folder to the desktop through shell execute: the desktop's opener does it.
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + ziel + "\"") { UseShellExecute = false }); }
+#else
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ziel) { UseShellExecute = true }); }
+#endif
         catch (Exception e) { throw new Exception("Ließ sich nicht öffnen: " + e.Message); }
     }
 

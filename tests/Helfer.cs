@@ -218,10 +218,10 @@ public sealed class Programmlauf : IDisposable
     }
 
     /// <summary>
-    /// The mini player's window on the X screen, as soon as it fits; the main window is the large
-    /// one of the two named SolmeLor.
+    /// The mini player's window on the X screen (or with hauptfenster the main window), as soon as
+    /// it fits; the main window is the large one of the two named SolmeLor.
     /// </summary>
-    public (int X, int Y, int B, int H) Minifenster(Func<(int X, int Y, int B, int H), bool> passt)
+    public (int X, int Y, int B, int H) Minifenster(Func<(int X, int Y, int B, int H), bool> passt, bool hauptfenster = false)
     {
         var ende = DateTime.UtcNow.AddSeconds(20);
         (int, int, int, int) zuletzt = default;
@@ -231,7 +231,7 @@ public sealed class Programmlauf : IDisposable
             {
                 var g = Xdotool("getwindowgeometry --shell " + id).Split('\n').Select(z => z.Split('=')).Where(t => t.Length == 2).ToDictionary(t => t[0], t => int.Parse(t[1]));
                 var r = (g["X"], g["Y"], g["WIDTH"], g["HEIGHT"]);
-                if (r.Item3 > 640 && r.Item4 > 60) continue;
+                if ((r.Item3 > 640 && r.Item4 > 60) != hauptfenster) continue;
                 zuletzt = r;
                 if (passt(r)) return r;
             }

@@ -29,6 +29,10 @@ public class ShellTests
         Assert.Contains("<html", await r.Content.ReadAsStringAsync());
         p.Warten(z => z.StartsWith("main {\"e\":\"lizenz\""));
         Assert.True((bool?)p.Frage("main", 1, "fenster.bereit")["ok"]);
+        // The restored window: at most 1400 by 880, centred in the working area (the whole Xvfb screen).
+        var schirm = Programmlauf.Xdotool("getdisplaygeometry").Split(' ').Select(int.Parse).ToArray();
+        p.Minifenster(f => f.B == Math.Min(1400, schirm[0]) && f.H == Math.Min(880, schirm[1])
+            && f.X == (schirm[0] - f.B) / 2 && f.Y == (schirm[1] - f.H) / 2, hauptfenster: true);
     }
 
     [Fact]

@@ -320,6 +320,8 @@ static class LanvedorHinweis
 			gut.Location = new Point(f.Width - 22 - gut.Width, f.Height - 22 - gut.Height);
 			if (zurueck != null) zurueck.Location = new Point(gut.Left - 10 - zurueck.Width, gut.Top);
 		};
+		// Controls do not dispose a font they were given, so the dialog's fonts go with it.
+		f.FormClosed += (_, _) => { foreach (Control c in f.Controls) c.Font.Dispose(); };
 		// Only the confirm button returns true. Any other way of closing counts as no.
 		return f.ShowDialog(besitzer) == DialogResult.OK;
 	}

@@ -42,8 +42,8 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
         var a = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea;
         // The window is centered at 1400 by 880, limited to the working area, and serves as the
         // restored size behind the maximized start.
-        Bounds = new System.Drawing.Rectangle(a.X + (a.Width - 1400) / 2, a.Y + (a.Height - 880) / 2,
-            Math.Min(1400, a.Width), Math.Min(880, a.Height));
+        int breite = Math.Min(1400, a.Width), hoehe = Math.Min(880, a.Height);
+        Bounds = new System.Drawing.Rectangle(a.X + (a.Width - breite) / 2, a.Y + (a.Height - hoehe) / 2, breite, hoehe);
         WindowState = System.Windows.Forms.FormWindowState.Maximized;
 
         dienst.Ereignis += Senden;

@@ -57,6 +57,8 @@ static class LanvedorHinweis
             ok.Location = new Point(f.Width - 22 - ok.Width, f.Height - 22 - ok.Height);
             if (nein2 != null) nein2.Location = new Point(ok.Left - 10 - nein2.Width, ok.Top);
         };
+        // Controls do not dispose a font they were given, so the dialog's fonts go with it.
+        f.FormClosed += (_, _) => { foreach (Control c in f.Controls) c.Font.Dispose(); };
         // Closing any way other than the "yes" button counts as false.
         return f.ShowDialog(besitzer) == DialogResult.OK;
     }

@@ -36,6 +36,11 @@ public class EinstellungenTests
         Assert.Throws<IOException>(() => e.Setzen("a", 1));
         Assert.Equal("kaputt", File.ReadAllText(o["einstellungen.json"]));
         Assert.Equal("", File.ReadAllText(o["einstellungen.json.bak"]));
+        // The file missing and only an unreadable backup left: the same.
+        File.Delete(o["einstellungen.json"]);
+        e = new Einstellungen(o.Pfad);
+        Assert.Throws<IOException>(() => e.Setzen("a", 1));
+        Assert.False(File.Exists(o["einstellungen.json"]));
     }
 
     [Fact]

@@ -131,6 +131,21 @@ public sealed class ServerTests : IDisposable
     }
 
     [Fact]
+    public async Task Weiterleitung_folgt_drei_Wiedergabelisten_bis_zum_Ton()
+    {
+        using var sender = new Gegenstelle((ziel, s) => ziel switch
+        {
+            "/a.pls" => Gegenstelle.Text(s, "[playlist]\nFile1=b.m3u\n", "audio/x-scpls"),
+            "/b.m3u" => Gegenstelle.Text(s, "c.m3u\n", "audio/x-mpegurl"),
+            "/c.m3u" => Gegenstelle.Text(s, "ton\n", "audio/x-mpegurl"),
+            _ => Gegenstelle.Text(s, "TON", "audio/mpeg"),
+        });
+        var a = await Holen(server.Adresse + "strom?u=" + Uri.EscapeDataString(sender.Basis + "/a.pls") + "&k=kachel");
+        using (a.Verbindung)
+            Assert.Equal("TON", Rest(a.Inhalt));
+    }
+
+    [Fact]
     public async Task Eine_zweite_Weiterleitung_derselben_Kachel_beendet_die_erste()
     {
         using var sender = new Gegenstelle(async (_, s) =>

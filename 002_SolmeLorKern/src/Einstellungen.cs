@@ -67,6 +67,7 @@ public sealed class Einstellungen
         // Die Datei fehlt; liegt noch eine Sicherung da, die verwenden.
         if (File.Exists(sicherung))
           if (Lesen(sicherung, 30) is JsonObject m) daten = m;
+          else { gelesen = false; return; }  // Sicherung unlesbar: nicht überschreiben
         stand = und;
         gelesen = true;
         return;

@@ -212,8 +212,8 @@ public sealed class Server : IDisposable
     private static async Task Antwort(Stream s, int code, string typ, byte[] inhalt, string zusatz = "")
     {
         // Every response closes the connection; zusatz must end with CRLF, and the default
-        // no-store comes before it.
-        var kopf = $"HTTP/1.1 {code} {(code == 200 ? "OK" : "Fehler")}\r\nContent-Type: {typ}\r\nContent-Length: {inhalt.Length}\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\n{zusatz}Connection: close\r\n\r\n";
+        // no-store is left out when zusatz sets its own Cache-Control.
+        var kopf = $"HTTP/1.1 {code} {(code == 200 ? "OK" : "Fehler")}\r\nContent-Type: {typ}\r\nContent-Length: {inhalt.Length}\r\n{(zusatz.Contains("Cache-Control:") ? "" : "Cache-Control: no-store\r\n")}X-Content-Type-Options: nosniff\r\n{zusatz}Connection: close\r\n\r\n";
         await s.WriteAsync(Encoding.ASCII.GetBytes(kopf));
         if (inhalt.Length > 0) await s.WriteAsync(inhalt);
     }
@@ -291,7 +291,7 @@ public sealed class Server : IDisposable
                 if (n == 0) break;
                 puffer.Write(rest, 0, n);
             }
-            // Unlike other replies, logos may be cached for a day; this header comes after
+            // Unlike other replies, logos may be cached for a day; this header takes the place of
             // no-store.
             await Antwort(netz, 200, typ, puffer.ToArray(), "Cache-Control: max-age=86400\r\n");
         }
@@ -326,8 +326,8 @@ public sealed class Server : IDisposable
             {
                 anlauf.CancelAfter(TimeSpan.FromSeconds(12));
                 // Follows up to three playlist hops, for example pls to m3u to stream. If the
-                // third hop is still a playlist, its body is then relayed as audio.
-                for (var stufe = 0; stufe < 3; stufe++)
+                // address after the third hop is still a playlist, its body is then relayed as audio.
+                for (var stufe = 0; stufe < 4; stufe++)
                 {
                     v?.Dispose();
                     v = await Verbinden(adresse, anlauf.Token, true);
@@ -338,7 +338,7 @@ public sealed class Server : IDisposable
                     var typ = v.Kopf("content-type").ToLowerInvariant();
                     var wenigerListe = Regex.IsMatch(adresse.AbsolutePath, @"\.(asx|pls|m3u|m3u8|xspf)$", RegexOptions.IgnoreCase)
                         || typ.Contains("mpegurl") || typ.Contains("scpls") || typ.Contains("x-ms-asf") || typ.Contains("xspf");
-                    if (wenigerListe == false) break;
+                    if (wenigerListe == false || stufe == 3) break;
                     var listenInhalt = await TextLesen(v.Strom, anlauf.Token);
                     var nächste = ListeAufloesen(listenInhalt, adresse);
                     if (nächste == null) { await Antwort(netz, 502, "text/plain", Encoding.UTF8.GetBytes("Leere Wiedergabeliste")); return; }

@@ -174,6 +174,7 @@ NEW IN 0.1.0
     /// </summary>
     private static string MacOhne017(string s) => Regex.Replace(s, "(?:BEHOBEN IN|FIXED IN) 0\\.1\\.7\\n.*?\\n\\n", "", RegexOptions.Singleline)
         .Replace("Version: 0.1.7", "Version: 0.1.6")
+        .Replace("Version: 0.1.8", "Version: 0.1.6")
         .Replace("Datum: 29.11.2026", "Datum: 21.11.2026")
         .Replace("Date: 29 Nov 2026", "Date: 21 Nov 2026");
 

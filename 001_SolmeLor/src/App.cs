@@ -36,7 +36,7 @@ static class Start
 	}
 }
 
-/// <summary>Der kleine Streifen auf dem Windows-Desktop (#109/#124/#50).</summary>
+/// <summary>Der kleine Streifen auf dem Windows-Desktop.</summary>
 sealed class Minifenster : Form
 {
 	readonly Hauptfenster haupt;
@@ -89,12 +89,12 @@ sealed class Minifenster : Form
 			}
 			catch (Exception e) { Programm.Fehlerprotokoll("Mini-Player: " + e.Message); Close(); }
 		};
-		// Position merken (#112)
+		// Position merken
 		Move += (_, _) => { if (!balken) PositionMerken(); };
 		Shown += (_, _) => { if (dienst.Einstellungen.Schalter("miniBalken", false)) BalkenAn(Screen.FromRectangle(Bounds)); };
 	}
 
-	/// <summary>Nach kurzer Ruhepause in die Einstellungen schreiben – beim Ziehen feuert Move hundertfach (#121).</summary>
+	/// <summary>Nach kurzer Ruhepause in die Einstellungen schreiben – beim Ziehen feuert Move hundertfach.</summary>
 	void PositionMerken()
 	{
 		merkUhr ??= new System.Windows.Forms.Timer { Interval = 800 };
@@ -151,7 +151,7 @@ sealed class Minifenster : Form
 	/// <summary>96-dpi-Pixel (unser Raster) auf die Monitor-dpi umrechnen.</summary>
 	int S(int px) => (int)Math.Round(px * DeviceDpi / 96.0);
 
-	/// <summary>Den Streifen an beliebiger Stelle festhalten (#50/#127), am oberen Rand andocken.</summary>
+	/// <summary>Den Streifen an beliebiger Stelle festhalten, am oberen Rand andocken.</summary>
 	void Ziehen()
 	{
 		if (balken)
@@ -187,7 +187,7 @@ sealed class Minifenster : Form
 		dienst.Einstellungen.Setzen("miniBalken", balken);
 	}
 
-	// ------------------------------------------------------------- Andockleiste am oberen Rand (#50)
+	// ------------------------------------------------------------- Andockleiste am oberen Rand
 
 	static readonly int appBarMeldung = RegisterWindowMessage("SolmeLor.AppBar");
 	[DllImport("shell32.dll")] static extern nuint SHAppBarMessage(int msg, ref AppBarDaten d);
@@ -244,7 +244,7 @@ sealed class Minifenster : Form
 	protected override void WndProc(ref Message m)
 	{
 		if (m.Msg == WM_SYSCOMMAND && ((int)m.WParam & 0xFFF0) == SC_MAXIMIZE) return;           // Titelleiste maximieren blockieren – ...
-		// ... und Doppelklick auf die Titelleiste würde sonst denselben Effekt haben (#145)
+		// ... und Doppelklick auf die Titelleiste würde sonst denselben Effekt haben
 		if (m.Msg == WM_NCLBUTTONDBLCLK) return;
 		// The height check skips the window changes that BalkenAn causes before BalkenLage has set
 		// the rectangle.
@@ -262,7 +262,7 @@ sealed class Minifenster : Form
 			// The re-layout is posted so it runs after the current notification. balken is checked
 			// again when it runs.
 			if ((nint)m.WParam == 1) BeginInvoke(new Action(() => { if (balken) BalkenLage(Screen.FromControl(this)); }));   // Lage geändert
-			// Vollbild-Anwendung: solange sie läuft, nicht im Vordergrund bleiben (#54)
+			// Vollbild-Anwendung: solange sie läuft, nicht im Vordergrund bleiben
 			if ((nint)m.WParam == 2) TopMost = (nint)m.LParam == 0;
 			// Appbar notifications never reach the base handler.
 			return;
@@ -283,7 +283,7 @@ sealed class Minifenster : Form
 	}
 }
 
-/// <summary>Hinweis ohne Standard-MessageBox – passend zum Rest (#120, #60).</summary>
+/// <summary>Hinweis ohne Standard-MessageBox – passend zum Rest.</summary>
 static class LanvedorHinweis
 {
 	public static bool Zeigen(IWin32Window? besitzer, string text, Color hg, string ja, string? nein = null)

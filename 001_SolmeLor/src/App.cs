@@ -178,7 +178,7 @@ sealed class Minifenster : Form
 		Hauptfenster.ReleaseCapture();
 		// WM_NCLBUTTONDOWN on the caption runs the system move loop and returns only once the drag
 		// ends. The checks below therefore see the final position.
-		Hauptfenster.SendMessage(Handle, 0xA1, 2, IntPtr.Zero);              // Ziehen wie an der Titelleiste
+		Hauptfenster.SendMessage(Handle, Hauptfenster.WM_NCLBUTTONDOWN, Hauptfenster.HTCAPTION, IntPtr.Zero); // Ziehen wie an der Titelleiste
 		if (WindowState != FormWindowState.Normal) WindowState = FormWindowState.Normal;
 		var sc = Screen.FromPoint(Cursor.Position);
 		// The strip docks if its top is within S(6) of the screen top or the cursor is within

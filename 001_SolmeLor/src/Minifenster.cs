@@ -172,7 +172,7 @@ sealed class Minifenster : Form
         Hauptfenster.ReleaseCapture();
         // Sending WM_NCLBUTTONDOWN with HTCAPTION starts the system move loop, which returns only
         // when the button is released, so the checks below see the final position.
-        Hauptfenster.SendMessage(Handle, 0xA1, 2, IntPtr.Zero); // HTCAPTION: Windows-Ziehen
+        Hauptfenster.SendMessage(Handle, Hauptfenster.WM_NCLBUTTONDOWN, Hauptfenster.HTCAPTION, IntPtr.Zero); // Windows-Ziehen
         // losgelassen und nah am oberen Rand → andocken.
         var sc = Screen.FromPoint(Cursor.Position);
         // Fenster nahe am oberen Rand *oder* Zeiger ganz oben losgelassen

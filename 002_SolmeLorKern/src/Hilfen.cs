@@ -1,12 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-
 namespace SolmeLor.Kern;
 
 internal static class Hilfen

@@ -56,7 +56,7 @@ public sealed class Server : IDisposable
         this.Port = ((IPEndPoint)this.hoerer.LocalEndpoint).Port;
         _ = Task.Run(async () =>
         {
-            while (Hilfen.IsCancelled(this.ende) == false)
+            while (this.ende.IsCancelled() == false)
             {
                 TcpClient c;
                 // Cancelling ende or stopping the listener makes this throw, which ends the accept
@@ -200,11 +200,11 @@ public sealed class Server : IDisposable
             var n = puffer.Count;
             // Normal end of header is CRLF CRLF, and the blank line is cut off.
             if (n >= 4 && puffer[n - 4] == 13 && puffer[n - 3] == 10 && puffer[n - 2] == 13 && puffer[n - 1] == 10)
-                return Encoding.Latin1.GetString(Hilfen.ToArray(puffer, 0, n - 4));
+                return Encoding.Latin1.GetString(puffer.ToArray(0, n - 4));
             // Also accepts bare LF LF from sloppy servers and normalises it to CRLF so callers can
             // split on CRLF.
             if (n >= 2 && puffer[n - 2] == 10 && puffer[n - 1] == 10)
-                return Encoding.Latin1.GetString(Hilfen.ToArray(puffer, 0, n - 2)).Replace("\n", "\r\n");
+                return Encoding.Latin1.GetString(puffer.ToArray(0, n - 2)).Replace("\n", "\r\n");
         }
         return null;
     }
@@ -255,7 +255,7 @@ public sealed class Server : IDisposable
         {
             await netz.WriteAsync(Encoding.ASCII.GetBytes(
                 "HTTP/1.1 200 OK\r\nContent-Type: text/event-stream\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n"));
-            while (Hilfen.IsCancelled(this.ende) == false)
+            while (this.ende.IsCancelled() == false)
             {
                 // TryTake blocks, so it runs on the thread pool; it waits at most 15 s and yields
                 // null on timeout.

@@ -91,15 +91,15 @@ public sealed class Server : IDisposable
             var kopf = await KopfLesen(netz, this.ende.Token);
             if (kopf == null) return;
             // Only the request line is parsed: method and target; the HTTP version is ignored.
-            var zeilen = kopf.Split("\r\n")[0].Split(' ');
-            if (zeilen.Length < 2) return;
-            var verb = zeilen[0];
-            var ziel = zeilen[1];
-            var fragen = ziel.IndexOf('?');
+            var teile = kopf.Split("\r\n")[0].Split(' ');
+            if (teile.Length < 2) return;
+            var verb = teile[0];
+            var ziel = teile[1];
+            var fragezeichen = ziel.IndexOf('?');
             // The path is unescaped before the secret check, so an escaped form of the secret is
             // also accepted.
-            var pfad = Uri.UnescapeDataString(fragen < 0 ? ziel : ziel[..fragen]);
-            var abfrage = fragen < 0 ? "" : ziel[(fragen + 1)..];
+            var pfad = Uri.UnescapeDataString(fragezeichen < 0 ? ziel : ziel[..fragezeichen]);
+            var abfrage = fragezeichen < 0 ? "" : ziel[(fragezeichen + 1)..];
             var daten = Abfrage(abfrage);
 
             // Unbekannte Mandanten: antworten ohne jede Diagnose.
@@ -283,13 +283,13 @@ public sealed class Server : IDisposable
             var typ = v.Kopf("content-type");
             if (typ.StartsWith("image/") == false) { await Antwort(netz, 415, "text/plain", []); return; }
             using var puffer = new MemoryStream();
-            var rest = new byte[16384];
+            var block = new byte[16384];
             // Stops after roughly 3 MB; the image is cut off at that point, not rejected.
             while (puffer.Length < 3_000_000)
             {
-                var n = await v.Strom.ReadAsync(rest, zeit.Token);
+                var n = await v.Strom.ReadAsync(block, zeit.Token);
                 if (n == 0) break;
-                puffer.Write(rest, 0, n);
+                puffer.Write(block, 0, n);
             }
             // Unlike other replies, logos may be cached for a day; this header takes the place of
             // no-store.
@@ -319,7 +319,7 @@ public sealed class Server : IDisposable
             // cancel this one.
             this.laufend[schlüssel] = mein;
         }
-        Server.Verbindung? v = null;
+        Verbindung? v = null;
         try
         {
             using (var anlauf = CancellationTokenSource.CreateLinkedTokenSource(mein.Token))
@@ -336,9 +336,9 @@ public sealed class Server : IDisposable
                     if (v.Code >= 400)
                     { await Antwort(netz, 502, "text/plain", Encoding.UTF8.GetBytes("Sender meldet " + v.Code)); return; }
                     var typ = v.Kopf("content-type").ToLowerInvariant();
-                    var wenigerListe = Regex.IsMatch(adresse.AbsolutePath, @"\.(asx|pls|m3u|m3u8|xspf)$", RegexOptions.IgnoreCase)
+                    var istListe = Regex.IsMatch(adresse.AbsolutePath, @"\.(asx|pls|m3u|m3u8|xspf)$", RegexOptions.IgnoreCase)
                         || typ.Contains("mpegurl") || typ.Contains("scpls") || typ.Contains("x-ms-asf") || typ.Contains("xspf");
-                    if (wenigerListe == false || stufe == 3) break;
+                    if (istListe == false || stufe == 3) break;
                     var listenInhalt = await TextLesen(v.Strom, anlauf.Token);
                     var nächste = ListeAufloesen(listenInhalt, adresse);
                     if (nächste == null) { await Antwort(netz, 502, "text/plain", Encoding.UTF8.GetBytes("Leere Wiedergabeliste")); return; }
@@ -406,9 +406,9 @@ public sealed class Server : IDisposable
                 if (metaRest < 0)
                 {
                     // Bis zur Titelzeile: Audio einfach durchreichen.
-                    var nuten = (int)Math.Min(bisMeta, n - i);
-                    Buffer.BlockCopy(puffer, i, ausgabe, aus, nuten);
-                    aus += nuten; i += nuten; bisMeta -= nuten;
+                    var anzahl = (int)Math.Min(bisMeta, n - i);
+                    Buffer.BlockCopy(puffer, i, ausgabe, aus, anzahl);
+                    aus += anzahl; i += anzahl; bisMeta -= anzahl;
                     if (bisMeta == 0) metaRest = 0;
                 }
                 else if (metaRest == 0 && meta.Count == 0)

@@ -44,7 +44,7 @@ public sealed class Dienst
         ? e.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(b => b.TrimEnd('/')).ToArray() : Datenbank.Select(h => "https://" + h).ToArray();
 
     /// Bekannte Streamanbieter; deren Domain ist nicht die Homepage des Senders.
-    private static readonly System.Text.RegularExpressions.Regex LogoCdn = new(@"(^|\.)(streamtheworld|laut\.fm|radiohost|streamabc|infomaniak|zeno\.fm|radio\.co|shoutcast|akamai|akamaized|cloudfront|addradio|rndfnk|streamakaci|stream-icy|ice\.|icecast|audiostream|radioca\.st|radionomy|streema|mixlr|securenetsystems|radiojar|onlineradiobox|liveradio|fastcast4u|caster\.fm|radio\.net|radio\.de)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    private static readonly Regex LogoCdn = new(@"(^|\.)(streamtheworld|laut\.fm|radiohost|streamabc|infomaniak|zeno\.fm|radio\.co|shoutcast|akamai|akamaized|cloudfront|addradio|rndfnk|streamakaci|stream-icy|ice\.|icecast|audiostream|radioca\.st|radionomy|streema|mixlr|securenetsystems|radiojar|onlineradiobox|liveradio|fastcast4u|caster\.fm|radio\.net|radio\.de)", RegexOptions.IgnoreCase);
 
     public Dienst(string daten, IHost host)
     {
@@ -280,9 +280,9 @@ public sealed class Dienst
         if (!Uri.TryCreate(basis, UriKind.Absolute, out _)) return liste;
         if (daten != null)
         {
-            var seitenst = Encoding.UTF8.GetString(daten.Value.Daten);
-            var kandidaten = new List<(int Groesse, string Url)>();
-            foreach (System.Text.RegularExpressions.Match tag in Regex.Matches(seitenst, @"<link\b[^>]*>", RegexOptions.IgnoreCase))
+            var seitentext = Encoding.UTF8.GetString(daten.Value.Daten);
+            var kandidaten = new List<(int Rang, string Url)>();
+            foreach (Match tag in Regex.Matches(seitentext, @"<link\b[^>]*>", RegexOptions.IgnoreCase))
             {
                 var rel = Regex.Match(tag.Value, @"\brel=[""']?([^""'>]+)", RegexOptions.IgnoreCase);
                 var href = Regex.Match(tag.Value, @"\bhref=[""']?([^""'\s>]+)", RegexOptions.IgnoreCase);
@@ -298,7 +298,7 @@ public sealed class Dienst
                 if (art.Contains("mask-icon")) rang = 1;
                 kandidaten.Add((rang, LogoAbsolut(basis, href.Groups[1].Value)));
             }
-            liste.AddRange(kandidaten.OrderByDescending(i => i.Groesse).Select(i => i.Url));
+            liste.AddRange(kandidaten.OrderByDescending(i => i.Rang).Select(i => i.Url));
         }
         liste.Add(LogoAbsolut(basis, "/favicon.ico"));
         if (daten != null)
@@ -327,7 +327,7 @@ public sealed class Dienst
         if (favicon.StartsWith("http://") || favicon.StartsWith("https://")) kandidaten.Add(favicon);
         if (Uri.TryCreate(stream, UriKind.Absolute, out var su) && (su.Scheme == "http" || su.Scheme == "https"))
         {
-            var host = su.Host.ToLowerInvariant();
+            var senderHost = su.Host.ToLowerInvariant();
             var treffer = new List<JsonNode>();
             try
             {
@@ -344,7 +344,7 @@ public sealed class Dienst
                         {
                             if (x == null) continue;
                             string HostVon(string k) => Uri.TryCreate((string?)x![k] ?? "", UriKind.Absolute, out var adresse) ? adresse.Host.ToLowerInvariant() : "";
-                            var passt = HostVon("url_resolved") == host || HostVon("url") == host;
+                            var passt = HostVon("url_resolved") == senderHost || HostVon("url") == senderHost;
                             if (!passt && !string.Equals(((string?)x["name"] ?? "").Trim(), name.Trim(), StringComparison.CurrentCultureIgnoreCase)) continue;
                             // Each name match replaces the previous one, so the last matching name
                             // stays unless a host match comes up, which ends the search. There is
@@ -375,7 +375,7 @@ public sealed class Dienst
             }
             catch { }
             // Kein bekannter Streamanbieter: die Hauptdomain des Streamservers als Homepage versuchen.
-            if (!LogoCdn.IsMatch(host) && su.HostNameType == UriHostNameType.Dns) seiten.Add("https://" + (host.Split('.') is { Length: > 2 } u ? string.Join('.', u[^2..]) : host) + "/");
+            if (!LogoCdn.IsMatch(senderHost) && su.HostNameType == UriHostNameType.Dns) seiten.Add("https://" + (senderHost.Split('.') is { Length: > 2 } u ? string.Join('.', u[^2..]) : senderHost) + "/");
         }
         var probiert = new HashSet<string>();
         async Task<string?> Uebernehmen(IEnumerable<string> liste)
@@ -398,13 +398,11 @@ public sealed class Dienst
         // Direct image addresses from the directory and the station data come before pages. The
         // first address that yields a recognised image ends the search.
         var gefunden = await Uebernehmen(kandidaten);
+        foreach (var seite in seiten.Distinct())
         {
-            foreach (var seite in seiten.Distinct())
-            {
-                if (gefunden != null) break;
-                var funde = await LogoSeite(seite);
-                gefunden = await Uebernehmen(funde);
-            }
+            if (gefunden != null) break;
+            var funde = await LogoSeite(seite);
+            gefunden = await Uebernehmen(funde);
         }
         // Only a search that found nothing is recorded as a failure.
         if (gefunden == null) lock (logoFehlversuch) logoFehlversuch[schluessel] = DateTime.UtcNow;
@@ -519,8 +517,8 @@ public sealed class Dienst
                 if (datei == null) return null;
                 if (Path.GetExtension(datei).ToLowerInvariant() is ".m3u" or ".m3u8" or ".pls")
                 {
-                    var ziel = datei; var roh = await File.ReadAllTextAsync(datei);
-                    return PlaylistLesen(ziel, roh);
+                    var roh = await File.ReadAllTextAsync(datei);
+                    return PlaylistLesen(datei, roh);
                 }
                 if (JsonNode.Parse(await File.ReadAllTextAsync(datei)) is not JsonObject o) throw new Exception("Die Datei ist keine SolmeLor-Sicherung.");
                 if (o["favorites"] is not JsonArray) throw new Exception("In der Datei stehen keine Favoriten.");

@@ -59,16 +59,16 @@ public sealed class Einstellungen
   {
     try
     {
-      DateTime und = File.Exists(datei) ? File.GetLastWriteTimeUtc(datei) : DateTime.MinValue;
+      DateTime geaendert = File.Exists(datei) ? File.GetLastWriteTimeUtc(datei) : DateTime.MinValue;
       // Skips the read if the file's write time has not changed since the last good read.
-      if (und == stand && gelesen) return;
-      if (und == DateTime.MinValue)
+      if (geaendert == stand && gelesen) return;
+      if (geaendert == DateTime.MinValue)
       {
         // Die Datei fehlt; liegt noch eine Sicherung da, die verwenden.
         if (File.Exists(sicherung))
           if (Lesen(sicherung, 30) is JsonObject m) daten = m;
           else { gelesen = false; return; }  // Sicherung unlesbar: nicht überschreiben
-        stand = und;
+        stand = geaendert;
         gelesen = true;
         return;
       }
@@ -77,7 +77,7 @@ public sealed class Einstellungen
       if (Lesen(datei, gelesen ? 50 : 5) is JsonObject n)
       {
         daten = n;
-        stand = und;
+        stand = geaendert;
         gelesen = true;
         return;
       }
@@ -86,7 +86,7 @@ public sealed class Einstellungen
         if (Lesen(sicherung, 30) is JsonObject o)
         {
           daten = o;
-          stand = und;
+          stand = geaendert;
           gelesen = true;
           return;
         }

@@ -166,7 +166,7 @@ NEW IN 0.1.0
     /// <summary>
     /// Passt die gemeinsamen Windows-Texte an das Mac-Programm an.
     /// </summary>
-    private static string Mac(string s) => MacWoerter(MacVersion(MacFalten015(MacFalten015(MacOhne017(s), "0.1.6"), "0.1.5")));
+    private static string Mac(string s) => MacWoerter(MacVersion(MacFalten(MacFalten(MacOhne017(s), "0.1.6"), "0.1.5")));
 
     /// <summary>
     /// Entfernt den Abschnitt "BEHOBEN IN 0.1.7" bzw. "FIXED IN 0.1.7" und setzt Version und Datum
@@ -182,7 +182,7 @@ NEW IN 0.1.0
     /// Löscht den <c>NEU IN &lt;v&gt;</c>- oder <c>NEW IN &lt;v&gt;</c>-Abschnitt und setzt seine Zeilen
     /// oben in den Abschnitt von 0.1.4 ein.
     /// </summary>
-    private static string MacFalten015(string s, string v)
+    private static string MacFalten(string s, string v)
     {
         // The lazy ".*?" with Singleline stops at the first blank line, so the match covers
         // exactly one section: heading, body and blank line. Regex.Escape keeps the dots in v
@@ -192,15 +192,15 @@ NEW IN 0.1.0
         // version does nothing.
         if (!m.Success) return s;
         // The version header changes only if it names v itself.
-        var schweig = s.Remove(m.Index, m.Length).Replace("Version: " + v, "Version: 0.1.4");
+        var ohne = s.Remove(m.Index, m.Length).Replace("Version: " + v, "Version: 0.1.4");
         // Precondition: an "IN 0.1.4" heading must remain, otherwise the outer IndexOf returns -1
         // and the inner call throws. The first hit is "NEU IN 0.1.4" because that heading precedes
         // "BEHOBEN IN 0.1.4". The +6 is the length of "0.1.4\n", so punkt is the start of that
         // section's first bullet.
-        var punkt = schweig.IndexOf("0.1.4\n", schweig.IndexOf("IN 0.1.4", StringComparison.Ordinal), StringComparison.Ordinal) + 6;
+        var punkt = ohne.IndexOf("0.1.4\n", ohne.IndexOf("IN 0.1.4", StringComparison.Ordinal), StringComparison.Ordinal) + 6;
         // Group 1 lacks the closing line break, so one "\n" is added to keep the moved lines apart
         // from the bullet that follows.
-        return schweig.Insert(punkt, m.Groups[1].Value + "\n");
+        return ohne.Insert(punkt, m.Groups[1].Value + "\n");
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
                 // The form may have closed during the failed attempt or the delay. Showing a
                 // message or retrying on a disposed form must be avoided.
                 if (IsDisposed || Disposing) return;
-                bool l = dienst.Einstellungen.Text("sprache", "de") == "en";
+                bool en = dienst.Einstellungen.Text("sprache", "de") == "en";
                 // 0x80010106 together with a missing runtime counts as unrecoverable, so no retry
                 // is made. Other errors are retried up to four attempts with one second between
                 // them.
@@ -86,7 +86,7 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
                     || e is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException;
                 if (versuch >= 4 || fehlt) {
                     LanvedorHinweis.Zeigen(this,
-                        l ? "The display of SolmeLor could not be started. Please restart the program. Details are in fehler.log."
+                        en ? "The display of SolmeLor could not be started. Please restart the program. Details are in fehler.log."
                           : "Die Anzeige von SolmeLor ließ sich nicht starten. Bitte das Programm neu starten. Einzelheiten stehen in fehler.log.",
                         BackColor, "OK");
                     return;
@@ -104,11 +104,11 @@ sealed class Hauptfenster : System.Windows.Forms.Form, IHost {
         try { wv2 = CoreWebView2Environment.GetAvailableBrowserVersionString(); } catch { }
         if (string.IsNullOrEmpty(wv2)) {
             // Ohne WebView2-Laufzeit zeigt SolmeLor eine freundliche Meldung mit Link.
-            bool l = dienst.Einstellungen.Text("sprache", "de") == "en";
+            bool en = dienst.Einstellungen.Text("sprache", "de") == "en";
             if (LanvedorHinweis.Zeigen(this,
-                    l ? "SolmeLor needs the Microsoft WebView2 runtime. It comes with Windows 11 and is free for Windows 10. Open the download page now?"
+                    en ? "SolmeLor needs the Microsoft WebView2 runtime. It comes with Windows 11 and is free for Windows 10. Open the download page now?"
                       : "SolmeLor braucht die Microsoft WebView2-Laufzeit. Sie ist bei Windows 11 dabei und für Windows 10 kostenlos. Jetzt die Downloadseite öffnen?",
-                    BackColor, l ? "Open download page" : "Downloadseite öffnen", l ? "Cancel" : "Abbrechen"))
+                    BackColor, en ? "Open download page" : "Downloadseite öffnen", en ? "Cancel" : "Abbrechen"))
                 Oeffnen("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
             // Ohne Laufzeit hat nichts weiteres Sinn: Programm schließen.
             wirklichBeenden = true;

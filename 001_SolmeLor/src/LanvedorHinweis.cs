@@ -32,30 +32,30 @@ static class LanvedorHinweis
             Text = "SolmeLor", ForeColor = akzent,
             Font = new Font("Segoe UI Semibold", 12), AutoSize = true, Location = new Point(22, 18),
         };
-        var lauf = new Label
+        var meldung = new Label
         {
             Text = text, ForeColor = Color.FromArgb(230, 243, 255),
             Font = new Font("Segoe UI", 10.5f), Location = new Point(22, 54), Size = new Size(476, 90),
         };
         var ok = Knopf(ja, haupt: true, DialogResult.OK);
         ok.FlatAppearance.BorderColor = akzent;
-        Button? nein2 = null;
+        Button? zurueck = null;
         if (nein != null)
         {
-            nein2 = Knopf(nein, haupt: false, DialogResult.Cancel);
-            nein2.FlatAppearance.BorderColor = Color.FromArgb(27, 45, 71);
+            zurueck = Knopf(nein, haupt: false, DialogResult.Cancel);
+            zurueck.FlatAppearance.BorderColor = Color.FromArgb(27, 45, 71);
         }
         // Enter confirms; Escape cancels only when a "no" button exists.
         f.AcceptButton = ok;
-        if (nein2 != null) f.CancelButton = nein2;
+        if (zurueck != null) f.CancelButton = zurueck;
         // The "no" button is added only when a label for it was given.
-        f.Controls.AddRange([titel, lauf, ok, .. (nein2 != null ? new Control[] { nein2 } : [])]);
+        f.Controls.AddRange([titel, meldung, ok, .. (zurueck != null ? new Control[] { zurueck } : [])]);
         f.Load += (_, _) =>
         {
             // Placed in Load because AutoSize buttons know their final width only after creation;
             // both sit 22 pixels from the bottom right with a 10-pixel gap.
             ok.Location = new Point(f.Width - 22 - ok.Width, f.Height - 22 - ok.Height);
-            if (nein2 != null) nein2.Location = new Point(ok.Left - 10 - nein2.Width, ok.Top);
+            if (zurueck != null) zurueck.Location = new Point(ok.Left - 10 - zurueck.Width, ok.Top);
         };
         // Controls do not dispose a font they were given, so the dialog's fonts go with it.
         f.FormClosed += (_, _) => { foreach (Control c in f.Controls) c.Font.Dispose(); };

@@ -62,7 +62,7 @@ sealed class Minifenster : Form
             try
             {
                 await web.EnsureCoreWebView2Async(umgebung);
-                haupt.Einstellen(web.CoreWebView2, fernbedienung: true);
+                haupt.Einstellen(web.CoreWebView2, istMini: true);
                 web.CoreWebView2.Navigate(adresse);
             }
             catch (Exception ex) { Programm.Fehlerprotokoll("Mini-Player: " + ex.Message); Close(); }

@@ -8,7 +8,7 @@ static class Start
     static void Main()
     {
         // Einmalig pro Benutzer. Zweiter Start: die erste Instanz zeigt sich.
-        using var hoheit = new Mutex(true, "Local\\SolmeLor-Einmal", out bool erste);
+        using var einmal = new Mutex(true, "Local\\SolmeLor-Einmal", out bool erste);
         // Another copy already owns the mutex; it is signalled to show itself and this process
         // exits.
         if (!erste)

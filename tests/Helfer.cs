@@ -140,7 +140,7 @@ public sealed class Programmlauf : IDisposable
 #else
             const string konfiguration = "Release";
 #endif
-            return Path.Combine(Wurzel, "001_SolmeLor", "bin", konfiguration, "net48", "SolmeLor.exe");
+            return Path.Combine(Wurzel, "SolmeLor", "bin", konfiguration, "net48", "SolmeLor.exe");
         }
     }
 
